@@ -290,13 +290,13 @@ internal static class BbPrint {
     List<KeyValuePair<string, bool>> found = new List<KeyValuePair<string, bool>>();
     using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DEVICEMAP\SERIALCOMM")) {
       if (key != null) {
-        foreach (string sub in key.GetValueNames()) {
+        foreach (string valueName in key.GetValueNames()) {
           // Registry strings may carry embedded nulls or padding, which are stripped before the
           // name is matched.
-          string port = ((key.GetValue(sub) as string) ?? "").Replace("\0", "").Trim();
+          string port = ((key.GetValue(valueName) as string) ?? "").Replace("\0", "").Trim();
           if (ComPort.IsMatch(port)) {
             // A port counts as Bluetooth when its registry value name contains BthModem.
-            found.Add(new KeyValuePair<string, bool>(port.ToUpperInvariant(), sub.Contains("BthModem")));
+            found.Add(new KeyValuePair<string, bool>(port.ToUpperInvariant(), valueName.Contains("BthModem")));
           }
         }
       }
